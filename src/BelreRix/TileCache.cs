@@ -311,8 +311,6 @@ internal static class TileCache
 	private static IEnumerator Worker(bool fresh)
 	{
 		workerRunning = true;
-		updatedFine = 0;
-		updatedCoarse = 0;
 		failedThisPass.Clear();
 		inFlight.Clear();
 		consecutiveFailures = 0;
@@ -404,6 +402,13 @@ internal static class TileCache
 		manifest = null;
 		workerRunning = false;
 		TexturesChanged?.Invoke();
+
+		// A forced pass queued behind this one reports this one's updates too: they came with the same refresh.
+		if (fresh || !forceQueued)
+		{
+			updatedFine = 0;
+			updatedCoarse = 0;
+		}
 
 		// A forced pass asked for while this one ran starts now.
 		if (forceQueued)

@@ -186,13 +186,14 @@ namespace BepInEx.Logging
 {
     public static class Logger
     {
+        private static readonly object writing = new();
         private static StreamWriter logFile;
 
         public static ManualLogSource CreateLogSource(string sourceName) => new(sourceName);
 
         internal static void Write(string line)
         {
-            lock (typeof(Logger))
+            lock (writing)
             {
                 Console.WriteLine(line);
                 Directory.CreateDirectory(Paths.BepInExRootPath);

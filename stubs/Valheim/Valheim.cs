@@ -16,12 +16,10 @@ public class Player : Humanoid
     public int m_attacks, m_blocks;
     public Vector2 m_look;
     public float m_cameraZoom;
-    public readonly List<string> m_messages = new();
 
-    /// <summary>Shows the message, here printed as the player would see it.</summary>
+    /// <summary>Shows the message: printed as the player would see it.</summary>
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
-        m_messages.Add(msg);
         Console.WriteLine($"Message ({type}): {msg}");
     }
 

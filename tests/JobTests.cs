@@ -154,6 +154,16 @@ public class JobTests
         Assert.Contains("Message (Center): Map updated.", written);
         Assert.Matches(@"Message \(TopLeft\): Map updated: \d+ areas\.", written);
         Assert.Contains(MapAtRest, game.Do("show"));
+
+        // Tile metas that can't be written: the next refreshes still finish, with the manifest and without it (304s).
+        foreach (string meta in Directory.GetFiles(game.Cache, "*.meta")) { File.Delete(meta); Directory.CreateDirectory(meta); }
+        foreach (int seed in new[] { 3, 4 })
+        {
+            service.Map = new SnapshotService(seed: seed);
+            game.Do("wait 5");
+            Assert.Matches(@"Message \(TopLeft\): Map updated: \d+ areas\.", game.Do("write"));
+            service.Odd = context => context.Request.Url.Query.Contains("manifest=1") && Service.Reply(context, 404);
+        }
     }
 
     [Fact]

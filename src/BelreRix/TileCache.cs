@@ -495,7 +495,8 @@ internal static class TileCache
 			{
 				oldMeta.OverviewETag = overviewETag;
 				oldMeta.ContentHash = ManifestHash(cell) ?? oldMeta.ContentHash;
-				SaveMeta(cell.Key, oldMeta);
+				try { SaveMeta(cell.Key, oldMeta); }
+				catch (Exception ex) { logger.LogWarning($"Couldn't update saved map tile {cell.Key}: {ex.Message}"); }
 				refreshedThisSession.Add(cell.Key);
 				done(FetchOutcome.Unchanged);
 				yield break;
@@ -829,7 +830,8 @@ internal static class TileCache
 			{
 				// Same content as the server has now: just move the overview version up, no download.
 				meta.OverviewETag = overviewETag;
-				SaveMeta(cell.Key, meta);
+				try { SaveMeta(cell.Key, meta); }
+				catch (Exception ex) { logger.LogWarning($"Couldn't update saved map tile {cell.Key}: {ex.Message}"); }
 			}
 		}
 

@@ -28,8 +28,8 @@ public class JobTests
                          "## How long to wait for the snapshot image to download before giving up.\n# Setting type: Int32\n# Default value: 15",
                      })
                 Assert.Contains(setting, config);
-            Assert.Contains("Patched: Player.SetControls, Player.SetMouseLook, ZInput.GetMouseDelta, ZInput.GetMouseScrollWheel, " +
-                            "Menu.Update, Menu.Show, MapTable.OnWrite, MapTable.OnRead", game.Startup);
+            Assert.Contains("Patched: MapTable.OnWrite, MapTable.OnRead, Player.SetControls, Player.SetMouseLook, ZInput.GetMouseDelta, " +
+                            "ZInput.GetMouseScrollWheel, Menu.Update, Menu.Show", game.Startup);
             Assert.Contains("Map tiles: all up to date.", game.Startup);
             Assert.Equal((1, 76), (service.Overviews, service.Tiles));
         }

@@ -572,7 +572,7 @@ internal static class SnapshotViewer
         }
 
         // Game UI systems can reassert the cursor-lock during their own LateUpdate, after this overlay's Update.
-        private System.Collections.IEnumerator KeepCursorFree()
+        private IEnumerator KeepCursorFree()
         {
             var endOfFrame = new WaitForEndOfFrame();
             while (true)
@@ -700,8 +700,7 @@ internal static class SnapshotViewer
             nextStatusRefresh = Time.unscaledTime + StatusRefreshSeconds;
             if (!hasGeometry || layers[0] == null) return;
 
-            float overviewWidth = overviewTexture.width, overviewHeight = overviewTexture.height;
-            float worldWidth = overviewWidth / pixelsPerUnit;
+            float worldWidth = overviewTexture.width / pixelsPerUnit;
             float pixelsPerScreenPixel = mapRect.sizeDelta.x * canvas.scaleFactor / worldWidth;
 
             int neededLevel = -1;
@@ -744,11 +743,11 @@ internal static class SnapshotViewer
                 }
             }
 
-            foreach (var key in tileImages)
+            foreach (var entry in tileImages)
             {
-                if (!visibleKeys.Contains(key.Key) && key.Value.gameObject.activeSelf)
+                if (!visibleKeys.Contains(entry.Key) && entry.Value.gameObject.activeSelf)
                 {
-                    key.Value.gameObject.SetActive(false);
+                    entry.Value.gameObject.SetActive(false);
                 }
             }
 

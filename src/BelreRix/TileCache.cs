@@ -210,26 +210,26 @@ internal static class TileCache
 
 		foreach (Level level in Levels)
 		{
-			float cell = level.CellWorldSize;
+			float cellSize = level.CellWorldSize;
 
-			int firstX = Mathf.FloorToInt(minX / cell);
-			int lastX = Mathf.CeilToInt(maxX / cell) - 1;
-			int firstZ = Mathf.FloorToInt(minZ / cell);
-			int lastZ = Mathf.CeilToInt(maxZ / cell) - 1;
+			int firstX = Mathf.FloorToInt(minX / cellSize);
+			int lastX = Mathf.CeilToInt(maxX / cellSize) - 1;
+			int firstZ = Mathf.FloorToInt(minZ / cellSize);
+			int lastZ = Mathf.CeilToInt(maxZ / cellSize) - 1;
 
 			for (int ix = firstX; ix <= lastX; ix++)
 				for (int iz = firstZ; iz <= lastZ; iz++)
 				{
 					// Clipped at the area's edge.
-					float x0 = Mathf.Max(ix * cell, minX);
-					float x1 = Mathf.Min((ix + 1) * cell, maxX);
-					float z0 = Mathf.Max(iz * cell, minZ);
-					float z1 = Mathf.Min((iz + 1) * cell, maxZ);
+					float x0 = Mathf.Max(ix * cellSize, minX);
+					float x1 = Mathf.Min((ix + 1) * cellSize, maxX);
+					float z0 = Mathf.Max(iz * cellSize, minZ);
+					float z1 = Mathf.Min((iz + 1) * cellSize, maxZ);
 
 					// A sliver along the area's edge: too small to be worth a download on its own.
 					if (x1 - x0 < MinCellWorldSide || z1 - z0 < MinCellWorldSide) continue;
 
-					int widthPixels = Mathf.Max(MinTilePixelWidth, Mathf.RoundToInt(level.CellPixels * (x1 - x0) / cell));
+					int widthPixels = Mathf.Max(MinTilePixelWidth, Mathf.RoundToInt(level.CellPixels * (x1 - x0) / cellSize));
 					string url = snapshotUrl + separator +
 					             "x0=" + F(x0) + "&z0=" + F(z1) + "&x1=" + F(x1) + "&z1=" + F(z0) +
 					             "&w=" + widthPixels.ToString(CultureInfo.InvariantCulture);
@@ -251,11 +251,11 @@ internal static class TileCache
 	{
 		output.Clear();
 
-		float cell = level.CellWorldSize;
-		int firstX = Mathf.FloorToInt(x0 / cell);
-		int lastX = Mathf.FloorToInt(x1 / cell);
-		int firstZ = Mathf.FloorToInt(z0 / cell);
-		int lastZ = Mathf.FloorToInt(z1 / cell);
+		float cellSize = level.CellWorldSize;
+		int firstX = Mathf.FloorToInt(x0 / cellSize);
+		int lastX = Mathf.FloorToInt(x1 / cellSize);
+		int firstZ = Mathf.FloorToInt(z0 / cellSize);
+		int lastZ = Mathf.FloorToInt(z1 / cellSize);
 
 		for (int ix = firstX; ix <= lastX; ix++)
 			for (int iz = firstZ; iz <= lastZ; iz++)
@@ -768,7 +768,7 @@ internal static class TileCache
 		byte[] body = request.downloadHandler?.data ?? Array.Empty<byte>();
 
 		// Only a successful 200 that isn't an image is a manifest.
-		bool plainResponse = (request.responseCode == 200 && request.result == UnityWebRequest.Result.Success) && !IsPng(body);
+		bool plainResponse = request.responseCode == 200 && request.result == UnityWebRequest.Result.Success && !IsPng(body);
 		if (!plainResponse) { logger.LogInfo($"Map tiles: no tile manifest from the server (HTTP {request.responseCode}) - re-checking every tile whose map version is out of date."); yield break; }
 
 		Dictionary<string, string> reported = new();
@@ -811,7 +811,7 @@ internal static class TileCache
 			if (hash == EmptyHash)
 			{
 				// The server holds nothing for this cell: store it as empty unless it already is for this URL and version.
-				if (meta == null || (!(meta.IsEmpty && meta.Url == cell.Url && meta.OverviewETag == overviewETag)))
+				if (meta == null || !(meta.IsEmpty && meta.Url == cell.Url && meta.OverviewETag == overviewETag))
 				{
 					Meta emptied = new() { Url = cell.Url, OverviewETag = overviewETag, ContentHash = EmptyHash };
 					metas[cell.Key] = emptied;
